@@ -403,7 +403,7 @@ public sealed class Live : IDisposable
     /// <summary>
     /// A missing or unparseable link stat reads as 0, unlike D, which gives −1.
     /// </summary>
-    static double N(Dictionary<string, string> kv, string k) => kv.TryGetValue(k, out var v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+    internal static double N(Dictionary<string, string> kv, string k) => kv.TryGetValue(k, out var v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
     /// <summary>
     /// Setting the flag stops the background loop at its next pass, after the current one-second

@@ -102,19 +102,17 @@ public partial class MainWindow : Window
 
     private string _benchText = "";
 
-    /// <summary>
-    /// RunCheck already rebuilds the fix list, so this builds it twice.
-    /// </summary>
-    private void OnRefreshFixes(object sender, RoutedEventArgs e) { RunCheck(); BuildFixes(); }
+    private void OnRefreshFixes(object sender, RoutedEventArgs e) => RunCheck();
 
     private void OnApplyFixes(object sender, RoutedEventArgs e)
     {
         var ticked = _fixRows.Where(r => r.Ticked).Select(r => r.Fix).ToList();
         if (ticked.Count == 0) { FixResult.Text = "Nothing ticked."; return; }
-        FixResult.Text = Fixes.Apply(ticked);
+        string applied = Fixes.Apply(ticked);
         // Re-reads the system after applying so the findings and fix list reflect what actually
-        // changed.
-        RunCheck(); BuildFixes();
+        // changed; what was applied stays on top of what the re-read says.
+        RunCheck();
+        FixResult.Text = applied + (FixResult.Text.Length > 0 ? "\n" + FixResult.Text : "");
     }
 
     // --- devices ---
@@ -174,8 +172,9 @@ public partial class MainWindow : Window
     private async void EnsureLive(Action? then = null)
     {
         if (_live != null) { then?.Invoke(); return; }
-        // A second call while the sampler is still being built returns without running its
-        // callback, so a bench start pressed during loading is dropped rather than queued.
+        // A call while the sampler is still being built leaves its callback waiting, so a bench
+        // start pressed during loading runs once the sampler is up.
+        _waiting += then;
         if (_liveStarting) return;
         _liveStarting = true;
         LiveLoading.Visibility = Visibility.Visible;
@@ -190,7 +189,7 @@ public partial class MainWindow : Window
         {
             LiveLine.Text = "The sampler could not start: " + ex.Message;
             LiveLoading.Visibility = Visibility.Collapsed;
-            _liveStarting = false;
+            _liveStarting = false; _waiting = null;
             return;
         }
         _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -199,8 +198,11 @@ public partial class MainWindow : Window
         // Cleared only after the timer is running, so no second sampler or timer can be created in
         // between.
         _liveStarting = false;
-        then?.Invoke();
+        var waiting = _waiting; _waiting = null;
+        waiting?.Invoke();
     }
+
+    private Action? _waiting;
 
     private void OnBenchStart(object sender, RoutedEventArgs e)
     {
@@ -327,7 +329,7 @@ public partial class MainWindow : Window
             sb.AppendLine("  last 60 samples:");
             // Takes the last 60 lines of the on-screen log, one per tick at the one-second timer
             // interval.
-            sb.Append(string.Join("\n", _log.ToString().Split('\n').TakeLast(60)));
+            sb.Append(string.Join("\n", _log.ToString().TrimEnd().Split('\n').TakeLast(60)));
         }
         try { Clipboard.SetText(sb.ToString()); Headline.Text = "Report copied. " + _report?.Headline; } catch { }
     }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RigDoctor;
+
+public partial class App : Application
+{
+}
