@@ -190,7 +190,7 @@ public sealed class Live : IDisposable
         catch { }
         Judge(s);
         History.Add(s);
-        // Keeps the last 1800 samples, which is 15 minutes at two samples a second.
+        // Keeps the last 1800 samples, which is 30 minutes at one sample a second.
         if (History.Count > 1800) History.RemoveAt(0);
         if (BenchRunning) BenchSamples.Add(s);
         // A strictly higher rank is needed, so among equal ranks the earliest sample stays the
@@ -235,11 +235,12 @@ public sealed class Live : IDisposable
                 try
                 {
                     // USB drops: the driver says so, on the system log, as one fact.
+                    // Each query ends where the next one starts, so an event logged during the read
+                    // is counted once, by the next query.
+                    var until = DateTime.Now;
                     var q = new EventLogQuery("Microsoft-Windows-Kernel-PnP/Device Management",
-                        PathType.LogName, $"*[System[EventID=1010 and TimeCreated[@SystemTime>='{_lastEvent.ToUniversalTime():o}']]]");
-                    // The marker moves before the read, so an event logged during the read is
-                    // picked up by the next query.
-                    _lastEvent = DateTime.Now;
+                        PathType.LogName, $"*[System[EventID=1010 and TimeCreated[@SystemTime>='{_lastEvent.ToUniversalTime():o}' and @SystemTime<'{until.ToUniversalTime():o}']]]");
+                    _lastEvent = until;
                     using var reader = new EventLogReader(q);
                     int drops = 0;
                     for (var e = reader.ReadEvent(); e != null; e = reader.ReadEvent())
@@ -271,8 +272,8 @@ public sealed class Live : IDisposable
                             }
                         }
                         bool vrs = Process.GetProcessesByName("vrserver").Length > 0 || Process.GetProcessesByName("steamtours").Length > 0;
-                        string active = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                            @"SOFTWARE\Khronos\OpenXR\1")?.GetValue("ActiveRuntime")?.ToString() ?? "";
+                        using var openXr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Khronos\OpenXR\1");
+                        string active = openXr?.GetValue("ActiveRuntime")?.ToString() ?? "";
                         lock (_slow) { _slow.SteamVrBesideMeta = vrs && !active.Contains("steam", StringComparison.OrdinalIgnoreCase); }
                     }
                     catch { }

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         Loaded += (_, _) => RunCheck();
         // Stopping the timer first keeps a tick from using the sampler after it has been disposed.
-        Closed += (_, _) => { _timer?.Stop(); _live?.Dispose(); };
+        Closed += (_, _) => { _closed = true; _timer?.Stop(); _live?.Dispose(); };
     }
 
     private sealed class Row
@@ -192,6 +192,9 @@ public partial class MainWindow : Window
             _liveStarting = false; _waiting = null;
             return;
         }
+        // A window closed while the sampler was being built has already run its Closed handler,
+        // so the sampler is disposed here and no timer is started.
+        if (_closed) { _live.Dispose(); return; }
         _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += (_, _) => LiveTick();
         _timer.Start();
@@ -203,6 +206,7 @@ public partial class MainWindow : Window
     }
 
     private Action? _waiting;
+    private bool _closed;
 
     private void OnBenchStart(object sender, RoutedEventArgs e)
     {
