@@ -23,11 +23,11 @@ public static class Diagnosis
         r.LogFile = logFile; r.RawStats = raw;
         if (kv != null)
         {
-            r.Fps = Live.N(kv, "fps"); r.DecodeMs = Live.N(kv, "decode_duration_seconds_p50") * 1000;
-            double frames = Live.N(kv, "num_completed_frames");
-            r.Reproj = frames > 0 ? Live.N(kv, "num_reprojections") / frames * 100 : 0;
-            double dur = Live.N(kv, "collection_duration_seconds");
-            r.AppFps = dur > 5 ? Live.N(kv, "num_completed_app_frames") / dur : -1;
+            r.Fps = Live.Stat(kv, "fps"); r.DecodeMs = Live.Stat(kv, "decode_duration_seconds_p50") * 1000;
+            double frames = Live.Stat(kv, "num_completed_frames");
+            r.Reproj = frames > 0 ? Live.Stat(kv, "num_reprojections") / frames * 100 : 0;
+            double dur = Live.Stat(kv, "collection_duration_seconds");
+            r.AppFps = dur > 5 ? Live.Stat(kv, "num_completed_app_frames") / dur : -1;
         }
         var f = r.Findings;
         var hmd = r.Usb.FirstOrDefault(d => d.Kind == "headset");

@@ -224,10 +224,10 @@ public sealed class Live : IDisposable
                         if (parts.Length >= 5)
                             lock (_slow)
                             {
-                                // D turns anything unparseable into −1, which Judge and Score
+                                // Reading turns anything unparseable into −1, which Judge and Score
                                 // treat as "no nvidia-smi reading".
-                                _slow.GpuUtilSmi = D(parts[0]); _slow.GpuEncSmi = D(parts[1]);
-                                _slow.GpuTempC = D(parts[2]); _slow.GpuPowerW = D(parts[3]); _slow.GpuClockMHz = D(parts[4]);
+                                _slow.GpuUtilSmi = Reading(parts[0]); _slow.GpuEncSmi = Reading(parts[1]);
+                                _slow.GpuTempC = Reading(parts[2]); _slow.GpuPowerW = Reading(parts[3]); _slow.GpuClockMHz = Reading(parts[4]);
                             }
                     }
                 }
@@ -257,15 +257,15 @@ public sealed class Live : IDisposable
                         {
                             lock (_slow)
                             {
-                                _slow.Fps = N(kv, "fps"); _slow.DecodeMs = N(kv, "decode_duration_seconds_p50") * 1000;
-                                _slow.EncodeMs = N(kv, "encode_duration_seconds_p50") * 1000;
-                                double frames = N(kv, "num_completed_frames");
+                                _slow.Fps = Stat(kv, "fps"); _slow.DecodeMs = Stat(kv, "decode_duration_seconds_p50") * 1000;
+                                _slow.EncodeMs = Stat(kv, "encode_duration_seconds_p50") * 1000;
+                                double frames = Stat(kv, "num_completed_frames");
                                 // Reprojection is a percentage of completed frames, and 0 when no
                                 // frames were counted.
-                                _slow.Reproj = frames > 0 ? N(kv, "num_reprojections") / frames * 100 : 0;
-                                _slow.Glitches = N(kv, "num_glitches");
-                                double dur = N(kv, "collection_duration_seconds");
-                                double appFrames = N(kv, "num_completed_app_frames");
+                                _slow.Reproj = frames > 0 ? Stat(kv, "num_reprojections") / frames * 100 : 0;
+                                _slow.Glitches = Stat(kv, "num_glitches");
+                                double dur = Stat(kv, "collection_duration_seconds");
+                                double appFrames = Stat(kv, "num_completed_app_frames");
                                 // This is −1 when fewer than 5 s were collected, and both Judge
                                 // and Score skip negative values.
                                 _slow.AppFps = dur > 5 ? appFrames / dur : -1;
@@ -349,13 +349,13 @@ public sealed class Live : IDisposable
         // Percentile by sorted index: it takes the element at floor(pct × count), capped at the
         // last one. With 60 samples and 0.95, that is index 57, the 58th smallest value. An empty
         // input gives 0.
-        double P(IEnumerable<double> xs, double pct) { var a = xs.OrderBy(x => x).ToArray(); return a.Length == 0 ? 0 : a[Math.Min(a.Length - 1, (int)(pct * a.Length))]; }
+        double Percentile(IEnumerable<double> xs, double pct) { var a = xs.OrderBy(x => x).ToArray(); return a.Length == 0 ? 0 : a[Math.Min(a.Length - 1, (int)(pct * a.Length))]; }
         // With fewer than 10 samples, no stage is graded.
         if (s.Count < 10) return ("—", "Not enough samples. Start the benchmark, then drive for a minute.");
         // GPU, CPU, encoder and memory grade on the 95th percentile, not the peak.
-        double gpu = P(s.Select(x => x.GpuUtilSmi >= 0 ? x.GpuUtilSmi : Math.Min(100, x.Gpu3D)), 0.95);
-        double cpu = P(s.Select(x => x.CpuMaxCore), 0.95);
-        double enc = P(s.Select(x => x.GpuEncSmi >= 0 ? x.GpuEncSmi : Math.Min(100, x.GpuEncode)), 0.95);
+        double gpu = Percentile(s.Select(x => x.GpuUtilSmi >= 0 ? x.GpuUtilSmi : Math.Min(100, x.Gpu3D)), 0.95);
+        double cpu = Percentile(s.Select(x => x.CpuMaxCore), 0.95);
+        double enc = Percentile(s.Select(x => x.GpuEncSmi >= 0 ? x.GpuEncSmi : Math.Min(100, x.GpuEncode)), 0.95);
         // Decode time and refresh rate take the worst value seen, not a percentile. Samples with
         // zero mean the headset had not reported yet, so they are excluded.
         double maxDecode = s.Where(x => x.DecodeMs > 0).Select(x => x.DecodeMs).DefaultIfEmpty(0).Max();
@@ -363,7 +363,7 @@ public sealed class Live : IDisposable
         double budget = fps > 0 ? 1000.0 / fps : 0;
         double reproj = s.Where(x => x.Fps > 0).Select(x => x.Reproj).DefaultIfEmpty(0).Max();
         int drops = s.Sum(x => x.UsbDrops);
-        double ram = P(s.Select(x => x.RamUsedPct), 0.95);
+        double ram = Percentile(s.Select(x => x.RamUsedPct), 0.95);
         string simName = s.Select(x => x.SimName).FirstOrDefault(n => n.Length > 0) ?? "";
         var rows = new List<(string name, double pts, string how)> {
             ("GPU", Clamp(100 - gpu), $"busiest 5% of seconds at {gpu:0}% load"),
@@ -400,11 +400,11 @@ public sealed class Live : IDisposable
 
     static string Letter(double p) => p >= 40 ? "A" : p >= 25 ? "B" : p >= 12 ? "C" : p >= 5 ? "D" : "F";
 
-    static double D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : -1;
+    static double Reading(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : -1;
     /// <summary>
-    /// A missing or unparseable link stat reads as 0, unlike D, which gives −1.
+    /// A missing or unparseable link stat reads as 0, unlike Reading, which gives −1.
     /// </summary>
-    internal static double N(Dictionary<string, string> kv, string k) => kv.TryGetValue(k, out var v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+    internal static double Stat(Dictionary<string, string> kv, string k) => kv.TryGetValue(k, out var v) && double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
     /// <summary>
     /// Setting the flag stops the background loop at its next pass, after the current one-second
