@@ -271,10 +271,10 @@ public sealed class Live : IDisposable
                                 _slow.AppFps = dur > 5 ? appFrames / dur : -1;
                             }
                         }
-                        bool vrs = Process.GetProcessesByName("vrserver").Length > 0 || Process.GetProcessesByName("steamtours").Length > 0;
+                        bool steamVrRunning = Process.GetProcessesByName("vrserver").Length > 0 || Process.GetProcessesByName("steamtours").Length > 0;
                         using var openXr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Khronos\OpenXR\1");
                         string active = openXr?.GetValue("ActiveRuntime")?.ToString() ?? "";
-                        lock (_slow) { _slow.SteamVrBesideMeta = vrs && !active.Contains("steam", StringComparison.OrdinalIgnoreCase); }
+                        lock (_slow) { _slow.SteamVrBesideMeta = steamVrRunning && !active.Contains("steam", StringComparison.OrdinalIgnoreCase); }
                     }
                     catch { }
                 Thread.Sleep(1000);

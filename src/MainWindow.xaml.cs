@@ -159,13 +159,13 @@ public partial class MainWindow : Window
             {
                 Kind = d.Kind, Name = d.Name, Where = d.Where,
                 Hub = d.HubName.Length > 0 ? d.HubName : "(root)",
-                Power = $"{Tf(d.IdleOff)} / {Tf(d.HubIdleOff)} / {Tf(d.ControllerIdleOff)}",
+                Power = $"{YesNo(d.IdleOff)} / {YesNo(d.HubIdleOff)} / {YesNo(d.ControllerIdleOff)}",
                 Note = note, Flag = flag
             };
         }).ToList();
     }
 
-    private static string Tf(bool? b) => b switch { true => "yes", false => "no", _ => "–" };
+    private static string YesNo(bool? b) => b switch { true => "yes", false => "no", _ => "–" };
 
     private void OnRun(object sender, RoutedEventArgs e) => RunCheck();
 
