@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         EnsureLive(() =>
         {
             _live!.StartBench();
-            BenchStatus.Text = "Drive. 60 s to go.";
+            BenchStatus.Text = $"Drive. {Live.BenchSeconds} s to go.";
         });
     }
 
